@@ -69,7 +69,7 @@ internal static class DesktopServices
             proxy_mode = controller.Settings.Proxy == ProxyMode.System ? "system" : "local",
             worker_transport = controller.Settings.WorkerTransport,
             connection_state = controller.DiagnosticsConnectionState,
-            key_name = controller.Settings.Key ?? "",
+            key_name = controller.KeyName ?? "",
             events = controller.DiagnosticsEvents
         }, Json), CancellationToken.None);
     public static async Task<Receipt> SendAsync(string report)

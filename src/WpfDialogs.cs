@@ -165,7 +165,7 @@ sealed class DetailsWindow : Window
         feedback.Visibility = Visibility.Visible;
         try
         {
-            var receipt = await DesktopServices.SendAsync(controller.CurrentConfiguration(false), controller.Log(), checks.Token);
+            var receipt = await DesktopServices.SendAsync(await DesktopServices.CollectAsync(controller));
             if (checks.IsCancellationRequested) return;
             feedback.Text = $"Диагностика {receipt.Id} отправлена.";
         }

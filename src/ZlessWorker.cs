@@ -97,6 +97,34 @@ internal sealed class ZlessWorker : IAsyncDisposable
         throw new AppError("Не удалось подключиться к серверу.");
     }
 
+    /// <summary>
+    /// Asks the server through a separate -validate-key run whether the key may be saved.
+    /// </summary>
+    public static async Task ValidateKeyAsync(string key)
+    {
+        await using ChildProcess child = ChildProcess.Start(Executable, "-validate-key");
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        try
+        {
+            await child.Input.WriteLineAsync(key.AsMemory(), timeout.Token);
+            await child.Input.FlushAsync(timeout.Token);
+            string? line = await child.Output.ReadLineAsync(timeout.Token);
+            Reply? reply = line is null ? null : JsonSerializer.Deserialize<Reply>(line, Json);
+            if (reply?.Error is { } reason)
+            {
+                throw new AppError(ErrorMessage(reason, null));
+            }
+            if (reply is not null)
+            {
+                return;
+            }
+        }
+        catch (Exception error) when (error is OperationCanceledException or IOException or JsonException)
+        {
+        }
+        throw new AppError("Не удалось подключиться к серверу.");
+    }
+
     private static bool MatchesLocalAddresses(AppSettings settings, Reply reply) => settings.LocalMode switch
     {
         LocalProxyMode.Http => reply.ProxyAddress == settings.ProxyAddress(LocalProxyProtocol.Http),
