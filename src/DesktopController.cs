@@ -65,9 +65,20 @@ sealed class DesktopController
             {
                 settingsError = error;
             }
-            await RestoreProxyAsync();
-            Phase = ConnectionPhase.Off;
-            RefreshKeyName();
+            try
+            {
+                await RestoreProxyAsync();
+                Phase = ConnectionPhase.Off;
+            }
+            catch (AppError error) when (settingsError is not null)
+            {
+                // Both failures are shown, so a failed restore does not hide the settings error.
+                throw new AppError(settingsError.Message + " " + error.Message);
+            }
+            finally
+            {
+                RefreshKeyName();
+            }
             if (settingsError is not null)
             {
                 throw settingsError;
@@ -232,6 +243,9 @@ sealed class DesktopController
     {
         if (Phase != ConnectionPhase.On || worker is null || Check.Running)
         {
+            // Still raised, so a caller that relies on it (a connection back from reconnecting)
+            // refreshes the status even when no check starts.
+            Changed?.Invoke();
             return;
         }
         Check.Begin();
