@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.Net.Sockets;
 using System.Text.Json;
 
 namespace Fendebex;

@@ -1,17 +1,10 @@
-using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using WpfBorder = System.Windows.Controls.Border;
 using WpfGrid = System.Windows.Controls.Grid;
-using WpfMenu = System.Windows.Controls.Menu;
-using WpfMenuItem = System.Windows.Controls.MenuItem;
-using WpfUserControl = System.Windows.Controls.UserControl;
 
 namespace Fendebex;
 
