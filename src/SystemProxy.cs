@@ -46,7 +46,7 @@ static class SystemProxy
             var original = WinInetProxy.Read();
             // Clears bits 2 and 8, sets 1 and 4 and keeps the rest: original 0b1011 becomes
             // 0b0101.
-            var target = new ProxyConfiguration(original.Flags & ~(2u | 8u) | 1u | 4u, url);
+            var target = new ProxyConfiguration(original.Flags & ~(2u | 8u) | WinInetProxy.PacFlags, url);
             // The journal is written before the settings change, so a crash mid-session can still
             // be undone.
             SaveJournal(new Snapshot(original, target));
@@ -105,7 +105,7 @@ static class SystemProxy
 
     static bool Matches(ProxyConfiguration actual, ProxyConfiguration expected)
         => actual.Url == expected.Url
-           && (actual.Flags & 0b1111) == (expected.Flags & 0b1111);
+           && (actual.Flags & WinInetProxy.ProxyTypes) == (expected.Flags & WinInetProxy.ProxyTypes);
 
     static void SaveJournal(Snapshot snapshot)
     {
@@ -157,9 +157,9 @@ static class SystemProxy
                 return null;
             // Marks the low bits where current still equals Applied; only those revert. Original
             // 0b0011, Applied 0b0101, current 0b0111: mask 0b1101, result 0b0011.
-            var changedFlagBits = ~(current.Flags ^ Applied.Flags) & 0b1111;
+            var unchangedFlagBits = ~(current.Flags ^ Applied.Flags) & WinInetProxy.ProxyTypes;
             return new ProxyConfiguration(
-                current.Flags & ~changedFlagBits | Original.Flags & changedFlagBits,
+                current.Flags & ~unchangedFlagBits | Original.Flags & unchangedFlagBits,
                 Original.Url);
         }
     }
