@@ -219,7 +219,7 @@ sealed class DesktopController
         _ = ResolveKeyNameAsync(key, fingerprint);
     }
 
-    async Task ResolveKeyNameAsync(string key, string id)
+    async Task ResolveKeyNameAsync(string key, string fingerprint)
     {
         try
         {
@@ -230,7 +230,7 @@ sealed class DesktopController
                 return;
             }
             KeyName = name;
-            DesktopServices.SaveKeyName(new DesktopServices.KeyNameCache(id, name));
+            DesktopServices.SaveKeyName(new DesktopServices.KeyNameCache(fingerprint, name));
             Changed?.Invoke();
         }
         catch (Exception error) when (error is AppError or IOException or JsonException or OperationCanceledException or System.ComponentModel.Win32Exception)

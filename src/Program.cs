@@ -10,7 +10,7 @@ internal static class Program
     public static int Main(string[] args)
     {
         // Proxy-only recovery worker: it must never take the app lock.
-        if (args is [{ } proxyHost] && proxyHost == "--watch-proxy")
+        if (args is ["--watch-proxy"])
             using (var input = new StreamReader(Console.OpenStandardInput(), Encoding.UTF8))
             using (var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true })
                 return SystemProxy.Watch(input, output);

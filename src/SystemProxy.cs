@@ -81,7 +81,7 @@ static class SystemProxy
     // Startup recovery: journal existence IS the dirty flag.
     public static Task RecoverAsync() => Task.Run(async () => {
         FileStream? lease = null;
-        // A killed private process may hold the lock briefly before abandonment.
+        // A killed helper process may hold the lock briefly before abandonment.
         for (var attempt = 0; lease is null; attempt++) {
             try {
                 lease = Lock();

@@ -32,7 +32,7 @@ sealed class VpnChecks
 {
     internal static readonly string[] Hosts = [
         "instagram.com", "youtube.com", "facebook.com", "telegram.org", "vk.ru"];
-    static readonly string Path = System.IO.Path.Combine(SystemProxy.DataDirectory, "vpn-check.json");
+    static readonly string CheckPath = Path.Combine(SystemProxy.DataDirectory, "vpn-check.json");
     Snapshot? latest;
     // A restarted check shows only the newest attempt for each host.
     Dictionary<string, SiteResult> results = [];
@@ -43,7 +43,7 @@ sealed class VpnChecks
     {
         // A missing or unreadable file just leaves no previous result.
         try {
-            latest = JsonSerializer.Deserialize<Snapshot>(File.ReadAllText(Path));
+            latest = JsonSerializer.Deserialize<Snapshot>(File.ReadAllText(CheckPath));
             if (latest is not null)
                 results = new(latest.Results);
         } catch (Exception exception)
@@ -84,10 +84,9 @@ sealed class VpnChecks
         Running = false;
         // Write failures are ignored; the finished result stays in memory.
         try {
-            var directory = System.IO.Path.GetDirectoryName(Path)!;
-            Directory.CreateDirectory(directory);
-            File.WriteAllText(Path + ".tmp", JsonSerializer.Serialize(latest));
-            File.Move(Path + ".tmp", Path, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(CheckPath)!);
+            File.WriteAllText(CheckPath + ".tmp", JsonSerializer.Serialize(latest));
+            File.Move(CheckPath + ".tmp", CheckPath, true);
         } catch (Exception exception)
             when (exception is IOException or UnauthorizedAccessException) {
         }
