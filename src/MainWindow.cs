@@ -193,8 +193,8 @@ internal sealed class MainWindow : Window, IDisposable
         choice.SetResourceReference(StyleProperty, "DialogInput");
         var protocol = Field("Протокол", choice);
         protocol.Margin = new Thickness(0);
-        var http = new LocalProxyFields(LocalProxyProtocol.Http, controller.Settings.Local!);
-        var socks5 = new LocalProxyFields(LocalProxyProtocol.Socks5, controller.Settings.Socks5!);
+        var http = new LocalProxyFields(LocalProxyProtocol.Http, controller.Settings.Local);
+        var socks5 = new LocalProxyFields(LocalProxyProtocol.Socks5, controller.Settings.Socks5);
         void ShowFields()
         {
             var mode = (LocalProxyMode)choice.SelectedIndex;

@@ -14,7 +14,7 @@ sealed class LocalProxyFields : WpfBorder
     readonly TextBox port = new();
     readonly TextBox username = new();
     readonly PasswordBox password = new();
-    public LocalProxyFields(LocalProxyProtocol protocol, LocalProxy current)
+    public LocalProxyFields(LocalProxyProtocol protocol, LocalProxy? current)
     {
         var label = AppSettings.ProtocolLabel(protocol);
         SetResourceReference(StyleProperty, "Card");
@@ -91,7 +91,7 @@ sealed class DetailsWindow : Window
         {
             // UseShellExecute lets the shell open the link in the default browser. Win32Exception
             // covers the case where nothing can handle it.
-            if (download.Tag is string url) try { System.Diagnostics.Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            if (download.Tag is string url) try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
                 catch (System.ComponentModel.Win32Exception) { updateStatus.Text = "Не удалось открыть страницу обновления."; }
         };
         stack.Children.Add(updateCheck); stack.Children.Add(updateStatus); stack.Children.Add(download);
@@ -153,8 +153,7 @@ sealed class DetailsWindow : Window
         // close until the finally block clears them.
         busy = true; send.IsEnabled = close.IsEnabled = false;
         feedback.Visibility = Visibility.Collapsed;
-        const string progress = "Собираем данные диагностики и ждём сервер…";
-        feedback.Text = progress;
+        feedback.Text = "Собираем данные диагностики и ждём сервер…";
         feedback.Visibility = Visibility.Visible;
         try
         {
